@@ -1,0 +1,10 @@
+using System;
+
+namespace Jukebox
+{
+    public struct CommercialData
+    {
+        public string Title;
+        public TimeSpan Duration;
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Jukebox
+{
+    public struct SongData
+    {
+        public string Title;
+        public TimeSpan Duration;
+    }
+}
