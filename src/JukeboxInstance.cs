@@ -77,7 +77,7 @@ namespace Jukebox
         {
             lock (this)
             {
-                mMessages.Enqueue(new RemoveSong());
+                mMessages.Enqueue(new RemoveSong(song));
                 mSemaphore.Release();
             }
         }

@@ -40,9 +40,14 @@ namespace Jukebox
     {
         private Guid Song { get; set; }
 
+        public RemoveSong(Guid song)
+        {
+            Song = song;
+        }
+
         public void Execute(State state)
         {
-            state.CancelSong();
+            state.CancelSong(Song);
         }
     }
 

@@ -25,7 +25,7 @@ namespace Jukebox
             return null;
         }
 
-        public virtual void CancelSong()
+        public virtual void CancelSong(Guid song)
         {
         }
 
@@ -54,7 +54,7 @@ namespace Jukebox
 
         public void Stop()
         {
-            new Idle(mJukebox);
+            new Stopping(mJukebox);
         }
     }
 
@@ -132,9 +132,22 @@ namespace Jukebox
             return true;
         }
 
-        public override void CancelSong()
+        public override void CancelSong(Guid song)
         {
-            mEndSong = DateTime.Now;
+            if (mPlaylist.First().Key == song)
+            {
+                mEndSong = DateTime.Now;
+                return;
+            }
+
+            var rest = mPlaylist.Where(e => e.Key != song).ToList();
+            mPlaylist.Clear();
+            rest.ForEach(mPlaylist.Enqueue);
+        }
+
+        public void Postpone(TimeSpan time)
+        {
+            mEndSong += time;
         }
 
         public override XElement GetPlaylist()
@@ -174,9 +187,15 @@ namespace Jukebox
 
         public override Guid? AddSong(SongData song)
         {
-            if (mBack == null) { mBack = new Playing(mJukebox); }
+            if (mBack != null)
+                return mBack.AddSong(song);
 
-            return mBack.AddSong(song);
+            mBack = new Playing(mJukebox);
+            mJukebox.ChangeState(this);
+
+            Guid? guid = mBack.AddSong(song);
+            mBack.Postpone(mEndCommercial - DateTime.Now);
+            return guid;
         }
 
         // skoro to reklama, to nie od razu wraca do muzyki
@@ -222,14 +241,17 @@ namespace Jukebox
             return true;
         }
 
-        public override void CancelSong()
+        public override void CancelSong(Guid song)
         {
             if (mBack != null)
-                mBack.CancelSong();
+                mBack.CancelSong(song);
         }
 
         public override void CancelCommercial()
         {
+            if (mBack != null)
+                mBack.Postpone(DateTime.Now - mEndCommercial);
+
             mEndCommercial = DateTime.Now;
         }
     }
