@@ -202,6 +202,9 @@ namespace Jukebox
 
         public override void AddCommercial(CommercialData commercial)
         {
+            if (mBack != null && mEndCommercial > DateTime.Now)
+                mBack.Postpone(DateTime.Now + commercial.Duration - mEndCommercial);
+
             mCommercial = commercial;
             mEndCommercial = DateTime.Now + commercial.Duration;
             
@@ -243,8 +246,14 @@ namespace Jukebox
 
         public override void CancelSong(Guid song)
         {
+            // a song cancelled while playing ends when the commercial does
             if (mBack != null)
+            {
+                TimeSpan rest = mEndCommercial - DateTime.Now;
+                mBack.Postpone(-rest);
                 mBack.CancelSong(song);
+                mBack.Postpone(rest);
+            }
         }
 
         public override void CancelCommercial()

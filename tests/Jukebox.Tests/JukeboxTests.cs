@@ -69,12 +69,19 @@ namespace Jukebox.Tests
         [Fact]
         public void CommercialHoldsSongBackUntilItEnds()
         {
-            mJukebox.AddSong(Song("A", 4));
+            mJukebox.AddSong(Song("A", 6));
             mJukebox.AddCommercial(Ad("Ad", 1));
             Assert.Equal(new[] { "commercial:Ad", "A" }, Titles());
 
             Thread.Sleep(2000);
             Assert.Equal(new[] { "A" }, Titles());
+
+            // a commercial that replaces a running one holds the song back by its own length
+            mJukebox.AddCommercial(Ad("Long", 30));
+            mJukebox.AddCommercial(Ad("Short", 1));
+            Thread.Sleep(2000);
+            Assert.Equal(new[] { "A" }, Titles());
+            Assert.InRange(Timeout(), 1, 4);
         }
 
         [Fact]
@@ -110,7 +117,7 @@ namespace Jukebox.Tests
         {
             mJukebox.RemoveSong(Guid.NewGuid());
             Guid a = mJukebox.AddSong(Song("A", 5)).Value;
-            mJukebox.AddSong(Song("B", 5));
+            Guid b = mJukebox.AddSong(Song("B", 5)).Value;
             Guid c = mJukebox.AddSong(Song("C", 5)).Value;
 
             mJukebox.RemoveSong(c);
@@ -122,6 +129,15 @@ namespace Jukebox.Tests
             mJukebox.RemoveSong(a);
             Assert.Equal(new[] { "B" }, Titles());
             Assert.InRange(Timeout(), 4, 5);
+
+            // the song that plays, removed during a commercial, gives way to the next when the commercial ends
+            mJukebox.AddSong(Song("D", 3));
+            mJukebox.AddCommercial(Ad("Ad", 30));
+            mJukebox.RemoveSong(b);
+            mJukebox.CancelCommercial();
+            Thread.Sleep(500);
+            Assert.Equal(new[] { "D" }, Titles());
+            Assert.InRange(Timeout(), 2, 3);
         }
 
         [Fact]
