@@ -49,7 +49,7 @@ namespace Jukebox
 
         public TimeSpan GetTimeout()
         {
-            return new TimeSpan(0);
+            return TimeSpan.Zero;
         }
 
         public void Stop()
